@@ -174,9 +174,7 @@ namespace Dataglot
 				}
 				else
 				{
-					// The message includes the provider field, which is still null at this point
-					// in this constructor.
-					throw new InvalidOperationException("Don't know how to convert a seemingly native " + provider + " connection string to Oledb");
+					throw new InvalidOperationException("Don't know how to convert a seemingly native " + providerName + " connection string to Oledb");
 				}
 			}
 			else
@@ -192,10 +190,6 @@ namespace Dataglot
 
 
 
-		/// <summary>
-		/// Sets no provider, so Connection, Command and Parameter fail on a null provider when
-		/// called on this instance.
-		/// </summary>
 		public DataFactory(OdbcDriver targetDriver, string connectionString)
 		{
 			TraceApp.Verbose(() => "Creating an ODBC factory : " + targetDriver);
@@ -203,6 +197,7 @@ namespace Dataglot
 			this.targetOdbc = targetDriver;
 			brand = DbBrand.Odbc;
 			this.odbcConnectionString = connectionString;
+			provider = DbProviderFactories.GetFactory("System.Data.Odbc");
 		}
 
 		public DataFactory(DbBrand targetBrand, string nativeConnString)
@@ -290,8 +285,7 @@ namespace Dataglot
 				case DbBrand.MsAccess:
 					return "System.Data.OleDb";
 				case DbBrand.Odbc:
-					// Odbc maps to the OLE DB provider name, not System.Data.Odbc.
-					return "System.Data.OleDb";
+					return "System.Data.Odbc";
 				case DbBrand.SqlCompact4:
 					return "System.Data.SqlServerCe.4.0";
 				case DbBrand.MsOracle:
@@ -388,11 +382,10 @@ namespace Dataglot
 			if (con == null)
 				throw new InvalidOperationException("Failed to get a connection from the provider");
 
-			// The OLE DB string is assigned only when it is null or empty; otherwise the native
-			// string is used.
-			if (string.IsNullOrEmpty(oleDbConnectionString))
+			// The native string is used; without one the OLE DB string, and without both the ODBC string.
+			if (string.IsNullOrEmpty(nativeConnectionString))
 			{
-				con.ConnectionString = oleDbConnectionString;
+				con.ConnectionString = oleDbConnectionString ?? odbcConnectionString;
 			}
 			else
 			{

@@ -83,12 +83,10 @@ namespace Dataglot
 		public string ConnectionString()
 		{
 			ValidationAppSettings("Dataglot.ConnectionStringName");
-			// Reads ConfigurationManager directly rather than the injected collections, so the
-			// injected constructor has no effect here.
-			string name = ConfigurationManager.AppSettings["Dataglot.ConnectionStringName"];
+			string name = appSettings["Dataglot.ConnectionStringName"];
 			ValidationConnectionString(name);
 
-			return ConfigurationManager.ConnectionStrings[name].ConnectionString;
+			return connectionStrings[name].ConnectionString;
 		}
 
 		public string Brand()

@@ -4,8 +4,7 @@ using System.Diagnostics;
 namespace Dataglot.PrettyPrint
 {
 	/// <summary>
-	/// Starts timing at construction and stops on Dispose; the elapsed time is never read or
-	/// reported.
+	/// Starts timing at construction, stops on Dispose and traces the elapsed time there.
 	/// </summary>
 	public class SingleShotPerfTracer : IDisposable
 	{
@@ -20,6 +19,7 @@ namespace Dataglot.PrettyPrint
 		public void Dispose()
 		{
 			watch.Stop();
+			Utils.TraceApp.Verbose(() => "Elapsed time : " + watch.ElapsedMilliseconds + " ms");
 		}
 	}
 }
