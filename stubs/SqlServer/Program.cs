@@ -68,7 +68,7 @@ namespace SqlServer
 						{
 							case 0x12: PreLogin(reply); break;
 							case 0x10: Login(message, reply); break;
-							case 0x01: Execute(Encoding.Unicode.GetString(message, Skip(message), message.Length - Skip(message)), new KeyValuePair<string, object>[0], reply); break;
+							case 0x01: Batch(message, reply); break;
 							case 0x03: Rpc(message, reply); break;
 							case 0x06: reply.Done(0x20, 0, 0); break;
 							default: reply.Error(50000, "Unsupported packet type " + type); reply.Done(0x02, 0, 0); break;
@@ -177,6 +177,12 @@ namespace SqlServer
 				// ENVCHANGE 7: the default collation, which the client writes with its string parameters.
 				reply.Bytes(0xE3, 8, 0, 7, 5, 0x09, 0x04, 0xD0, 0x00, 0x34, 0);
 				reply.Done(0, 0, 0);
+			}
+
+			void Batch(byte[] message, Tokens reply)
+			{
+				int at = Skip(message);
+				Execute(Encoding.Unicode.GetString(message, at, message.Length - at), new KeyValuePair<string, object>[0], reply);
 			}
 
 			void Rpc(byte[] message, Tokens reply)
@@ -406,17 +412,27 @@ namespace SqlServer
 			public void Column(Type type, string name)
 			{
 				Bytes(0, 0, 0, 0, 0x01, 0x00);
-				if (type == typeof(long) || type == typeof(int) || type == typeof(short) || type == typeof(byte))
+				if (IsInteger(type))
 					Bytes(0x26, (byte)Size(type));
 				else if (type == typeof(bool))
 					Bytes(0x68, 1);
-				else if (type == typeof(double) || type == typeof(float) || type == typeof(decimal))
+				else if (IsFloat(type))
 					Bytes(0x6D, 8);
 				else if (type == typeof(DateTime))
 					Bytes(0x6F, 8);
 				else
 					Bytes(0xE7, 0x40, 0x1F, 0x09, 0x04, 0xD0, 0x00, 0x34);
 				BVarChar(name);
+			}
+
+			static bool IsInteger(Type type)
+			{
+				return type == typeof(long) || type == typeof(int) || type == typeof(short) || type == typeof(byte);
+			}
+
+			static bool IsFloat(Type type)
+			{
+				return type == typeof(double) || type == typeof(float) || type == typeof(decimal);
 			}
 
 			static int Size(Type type)
@@ -427,7 +443,7 @@ namespace SqlServer
 			public void Value(Type type, object value)
 			{
 				bool isNull = value == null || value == DBNull.Value;
-				if (type == typeof(long) || type == typeof(int) || type == typeof(short) || type == typeof(byte))
+				if (IsInteger(type))
 				{
 					Bytes((byte)(isNull ? 0 : Size(type)));
 					if (!isNull)
@@ -437,7 +453,7 @@ namespace SqlServer
 				{
 					Bytes(isNull ? new byte[] { 0 } : new byte[] { 1, (byte)(Convert.ToBoolean(value) ? 1 : 0) });
 				}
-				else if (type == typeof(double) || type == typeof(float) || type == typeof(decimal))
+				else if (IsFloat(type))
 				{
 					Bytes((byte)(isNull ? 0 : 8));
 					if (!isNull)
