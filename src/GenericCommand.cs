@@ -110,10 +110,11 @@ namespace Dataglot
             }
 
 
-            // This runs on every execution, so the handler is attached again each time.
+            // This runs on every execution, so the handler is removed before it is attached.
             if(con is SqlConnection) {
                 Utils.TraceApp.Verbose("Registering a SqlConnection Info Message handler");
                 SqlConnection sqLcon = (SqlConnection)con;
+                sqLcon.InfoMessage -= new SqlInfoMessageEventHandler(SqlconInfoMessage);
                 sqLcon.InfoMessage += new SqlInfoMessageEventHandler(SqlconInfoMessage);
             }
 

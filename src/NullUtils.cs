@@ -34,7 +34,7 @@ namespace Dataglot
 
             if (type.ToString() == "System.String") { return ""; }
             if (type.ToString() == "System.Int32") { return 0; }
-            if (type.ToString() == "System.Int64") { return 0; }
+            if (type.ToString() == "System.Int64") { return 0L; }
             if (type.ToString() == "System.Boolean") { return false; }
             if (type.ToString() == "System.DateTime") { return new DateTime(); }
 

@@ -49,34 +49,40 @@ namespace Dataglot
 
 		public void Dispose()
 		{
-			if (!isCommitted)
+			try
 			{
-				if (Transaction != null)
+				if (!isCommitted)
 				{
-					try
+					if (Transaction != null)
 					{
-						// Disposal runs in finally so the transaction is released even if the
-						// rollback throws.
-						Transaction.Rollback();
-					}
-					finally
-					{
-						Transaction.Dispose();
+						try
+						{
+							// Disposal runs in finally so the transaction is released even if the
+							// rollback throws.
+							Transaction.Rollback();
+						}
+						finally
+						{
+							Transaction.Dispose();
+						}
 					}
 				}
+				else
+				{
+					if (Transaction != null)
+						Transaction.Dispose();
+				}
 			}
-			else
+			finally
 			{
-				if (Transaction != null)
-					Transaction.Dispose();
-			}
+				// The connection is closed and disposed even if the rollback throws.
+				if (con != null)
+				{
+					if (con.State == ConnectionState.Open)
+						con.Close();
 
-			if (con != null)
-			{
-				if (con.State == ConnectionState.Open)
-					con.Close();
-
-				con.Dispose();
+					con.Dispose();
+				}
 			}
 		}
 

@@ -13,9 +13,9 @@ namespace Dataglot.CrossDb
 {
 	/// <summary>
 	/// Works only against SQL Server through the SqlClient factory, and keeps one connection that
-	/// is shared by the parameterless overloads.
+	/// is shared by the parameterless overloads; Dispose closes it.
 	/// </summary>
-	public class ConnectToMaster
+	public class ConnectToMaster : IDisposable
 	{
 		DbProviderFactory provider = DbProviderFactories.GetFactory("System.Data.SqlClient");
 
@@ -24,6 +24,12 @@ namespace Dataglot.CrossDb
 		public ConnectToMaster()
 		{
 			con = provider.CreateConnection();
+		}
+
+		public void Dispose()
+		{
+			if (con != null)
+				con.Dispose();
 		}
 
 		public string GuessConnectionStringAndConnect()
@@ -64,11 +70,15 @@ namespace Dataglot.CrossDb
 			catch (System.Data.SqlClient.SqlException ex)
 			{
 				// Only the "instance not found" message triggers a retry on the default instance
-				// "."; any other SqlException is swallowed and the connection stays closed.
+				// "."; any other SqlException is rethrown.
 				if (ex.Message.Contains("A network-related or instance-specific error occurred while establishing a connection to SQL Server. The server was not found or was not accessible. Verify that the instance name is correct and that SQL Server is configured to allow remote connections. (provider: SQL Network Interfaces, error: 26 - Error Locating Server/Instance Specified)"))
 				{
 					con.ConnectionString = GuessConnectionString(".");
 					con.Open();
+				}
+				else
+				{
+					throw;
 				}
 
 
@@ -153,6 +163,7 @@ END";
 				cmd.Connection = con;
 				// The cast throws when con is not a SqlConnection.
 				System.Data.SqlClient.SqlConnection something = (System.Data.SqlClient.SqlConnection)con;
+				something.InfoMessage -= new System.Data.SqlClient.SqlInfoMessageEventHandler(sqlcon_InfoMessage);
 				something.InfoMessage += new System.Data.SqlClient.SqlInfoMessageEventHandler(sqlcon_InfoMessage);
 				cmd.CommandText = sql;
 
@@ -223,6 +234,7 @@ EXEC(@sql)", name);
 				cmd.Connection = predeterminedConnection;
 
 				System.Data.SqlClient.SqlConnection cast = (System.Data.SqlClient.SqlConnection)predeterminedConnection;
+				cast.InfoMessage -= new System.Data.SqlClient.SqlInfoMessageEventHandler(sqlcon_InfoMessage);
 				cast.InfoMessage += new System.Data.SqlClient.SqlInfoMessageEventHandler(sqlcon_InfoMessage);
 
 				cmd.CommandText = sql;

@@ -135,6 +135,14 @@ namespace Dataglot.Tests
 				this.Insert(manager.Transaction.Connection, manager.Transaction, 2);
 			}
 			Assert.Equal(1, this.Count());
+
+			// A rollback that fails, here on a transaction its caller already committed, still closes the connection.
+			DbConnection connection = this.factory.Connection();
+			TransactionManager committed = new TransactionManager(connection);
+			committed.Begin();
+			committed.Transaction.Commit();
+			Assert.Throws<InvalidOperationException>(() => committed.Dispose());
+			Assert.Equal(ConnectionState.Closed, connection.State);
 		}
 
 		[Fact]

@@ -102,7 +102,7 @@ namespace Dataglot.Tests
 
 			Assert.Equal("", NullUtils.NeutralizeNulls(DBNull.Value, typeof(string)));
 			Assert.Equal(0, NullUtils.NeutralizeNulls(DBNull.Value, typeof(int)));
-			Assert.Equal(0, NullUtils.NeutralizeNulls(DBNull.Value, typeof(long)));
+			Assert.Equal(0L, (long)NullUtils.NeutralizeNulls(DBNull.Value, typeof(long)));
 			Assert.Equal(false, NullUtils.NeutralizeNulls(DBNull.Value, typeof(bool)));
 			Assert.Equal(new DateTime(), NullUtils.NeutralizeNulls(DBNull.Value, typeof(DateTime)));
 			Assert.Null(NullUtils.NeutralizeNulls(DBNull.Value, typeof(Uri)));
