@@ -441,13 +441,13 @@ namespace Dataglot
 			//   value pairs, semi-colon delimited.
 			string[] parts = native.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
 
-			Dictionary<string, string> p = new Dictionary<string, string>(4);
+			Dictionary<string, string> values = new Dictionary<string, string>(4);
 			foreach (string part in parts)
 			{
 				// An '=' inside a value cuts the value there. A duplicate key, a part with no
 				// value, or a required key that is absent makes this method throw.
-				string[] p2 = part.Split(new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
-				p.Add(p2[0].ToLower(), p2[1]);
+				string[] keyAndValue = part.Split(new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
+				values.Add(keyAndValue[0].ToLower(), keyAndValue[1]);
 			}
 
 			string oledb = "";
@@ -456,13 +456,13 @@ namespace Dataglot
 			if (native.ToLower().Contains("user instance"))
 			{
 				//   see http://www.connectionstrings.com/?carrier=sqlserver as example
-				oledb = string.Format("data source={0};Integrated Security=SSPI;AttachDBFilename={1};User Instance=true", p["data source"], p["attachdbfilename"]);
+				oledb = string.Format("data source={0};Integrated Security=SSPI;AttachDBFilename={1};User Instance=true", values["data source"], values["attachdbfilename"]);
 			}
 			else
 			{
 				//  "Data Source=.\SQLEXPRESS;Initial Catalog=master;Integrated Security=SSPI;"
 				oledb = string.Format("Provider=SQLNCLI;Server={0};Database={1};Integrated Security=SSPI;" ,
-					p["data source"], p["initial catalog"]
+					values["data source"], values["initial catalog"]
 				);
 			}
 

@@ -113,9 +113,9 @@ namespace Dataglot
             // This runs on every execution, so the handler is removed before it is attached.
             if(con is SqlConnection) {
                 Utils.TraceApp.Verbose("Registering a SqlConnection Info Message handler");
-                SqlConnection sqLcon = (SqlConnection)con;
-                sqLcon.InfoMessage -= new SqlInfoMessageEventHandler(SqlconInfoMessage);
-                sqLcon.InfoMessage += new SqlInfoMessageEventHandler(SqlconInfoMessage);
+                SqlConnection sqlCon = (SqlConnection)con;
+                sqlCon.InfoMessage -= new SqlInfoMessageEventHandler(SqlconInfoMessage);
+                sqlCon.InfoMessage += new SqlInfoMessageEventHandler(SqlconInfoMessage);
             }
 
             if (command.Connection == null)

@@ -47,11 +47,11 @@ namespace Dataglot.CrossDb
 
 			// Picks instances on this machine with a major version above 8. An empty Version
 			// string counts as 0, so those rows are skipped.
-			IEnumerable<object> x2000 = from  r in dt.Rows.Cast<DataRow>() where r["ServerName"].ToString() == Environment.MachineName && (r["Version"].ToString()==""?0:new Version(r["Version"].ToString()).Major) > 8 select r["InstanceName"];
+			IEnumerable<object> instancesNewerThan2000 = from  r in dt.Rows.Cast<DataRow>() where r["ServerName"].ToString() == Environment.MachineName && (r["Version"].ToString()==""?0:new Version(r["Version"].ToString()).Major) > 8 select r["InstanceName"];
 
-			if (x2000.Count() > 0)
+			if (instancesNewerThan2000.Count() > 0)
 			{
-				instanceName = @".\" + x2000.First();
+				instanceName = @".\" + instancesNewerThan2000.First();
 			}
 
 			if (string.IsNullOrEmpty(instanceName))
@@ -162,9 +162,9 @@ END";
 			{
 				cmd.Connection = con;
 				// The cast throws when con is not a SqlConnection.
-				System.Data.SqlClient.SqlConnection something = (System.Data.SqlClient.SqlConnection)con;
-				something.InfoMessage -= new System.Data.SqlClient.SqlInfoMessageEventHandler(sqlcon_InfoMessage);
-				something.InfoMessage += new System.Data.SqlClient.SqlInfoMessageEventHandler(sqlcon_InfoMessage);
+				System.Data.SqlClient.SqlConnection sqlCon = (System.Data.SqlClient.SqlConnection)con;
+				sqlCon.InfoMessage -= new System.Data.SqlClient.SqlInfoMessageEventHandler(sqlcon_InfoMessage);
+				sqlCon.InfoMessage += new System.Data.SqlClient.SqlInfoMessageEventHandler(sqlcon_InfoMessage);
 				cmd.CommandText = sql;
 
 				DbParameter parameter = cmd.CreateParameter();
@@ -233,9 +233,9 @@ EXEC(@sql)", name);
 			{
 				cmd.Connection = predeterminedConnection;
 
-				System.Data.SqlClient.SqlConnection cast = (System.Data.SqlClient.SqlConnection)predeterminedConnection;
-				cast.InfoMessage -= new System.Data.SqlClient.SqlInfoMessageEventHandler(sqlcon_InfoMessage);
-				cast.InfoMessage += new System.Data.SqlClient.SqlInfoMessageEventHandler(sqlcon_InfoMessage);
+				System.Data.SqlClient.SqlConnection sqlCon = (System.Data.SqlClient.SqlConnection)predeterminedConnection;
+				sqlCon.InfoMessage -= new System.Data.SqlClient.SqlInfoMessageEventHandler(sqlcon_InfoMessage);
+				sqlCon.InfoMessage += new System.Data.SqlClient.SqlInfoMessageEventHandler(sqlcon_InfoMessage);
 
 				cmd.CommandText = sql;
 				cmd.ExecuteNonQuery();
