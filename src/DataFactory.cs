@@ -397,9 +397,7 @@ namespace Dataglot
 
 		public DbCommand Command()
 		{
-			DbCommand ret = provider.CreateCommand();
-
-			return ret;
+			return provider.CreateCommand();
 		}
 
 		public DbCommand Command(string text)

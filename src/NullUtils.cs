@@ -10,16 +10,15 @@ namespace Dataglot
         /// </summary>
         public static object ConvertNullToDbNull(object value)
         {
-            object obj = value;
-            if (obj == null)
+            if (value == null)
             {
                 return DBNull.Value;
             }
 
-            if (obj is Type)
-                { obj = obj.ToString(); }
+            if (value is Type)
+                { value = value.ToString(); }
 
-            return obj;
+            return value;
         }
 
         /// <summary>
