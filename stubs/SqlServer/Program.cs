@@ -88,7 +88,7 @@ namespace SqlServer
 				}
 			}
 
-			static int Skip(byte[] message)
+			static int AllHeadersLength(byte[] message)
 			{
 				// ALL_HEADERS: its first DWORD is its total length.
 				return BitConverter.ToInt32(message, 0);
@@ -181,13 +181,13 @@ namespace SqlServer
 
 			void Batch(byte[] message, Tokens reply)
 			{
-				int at = Skip(message);
+				int at = AllHeadersLength(message);
 				Execute(Encoding.Unicode.GetString(message, at, message.Length - at), new KeyValuePair<string, object>[0], reply);
 			}
 
 			void Rpc(byte[] message, Tokens reply)
 			{
-				int at = Skip(message);
+				int at = AllHeadersLength(message);
 				if (BitConverter.ToUInt16(message, at) != 0xFFFF || BitConverter.ToUInt16(message, at + 2) != 10)
 				{
 					reply.Error(50000, "Only sp_executesql is supported");
@@ -209,49 +209,49 @@ namespace SqlServer
 				Execute((string)parameters[0].Value, parameters.Skip(2), reply);
 			}
 
-			static object ReadValue(byte[] m, ref int at)
+			static object ReadValue(byte[] message, ref int at)
 			{
-				byte type = m[at++];
+				byte type = message[at++];
 				if (type == 0xE7)
 				{
-					int max = BitConverter.ToUInt16(m, at);
+					int max = BitConverter.ToUInt16(message, at);
 					at += 7;
 					if (max == 0xFFFF)
 					{
 						// nvarchar(max): a ULONGLONG total, then chunks each with a ULONG length, ending with 0.
-						bool isNull = BitConverter.ToUInt64(m, at) == ulong.MaxValue;
+						bool isNull = BitConverter.ToUInt64(message, at) == ulong.MaxValue;
 						at += 8;
 						if (isNull)
 							return null;
 						MemoryStream text = new MemoryStream();
-						for (int chunk; (chunk = BitConverter.ToInt32(m, at)) != 0; at += chunk)
+						for (int chunk; (chunk = BitConverter.ToInt32(message, at)) != 0; at += chunk)
 						{
 							at += 4;
-							text.Write(m, at, chunk);
+							text.Write(message, at, chunk);
 						}
 						at += 4;
 						return Encoding.Unicode.GetString(text.ToArray());
 					}
-					int length = BitConverter.ToUInt16(m, at);
+					int length = BitConverter.ToUInt16(message, at);
 					at += 2;
 					if (length == 0xFFFF)
 						return null;
 					at += length;
-					return Encoding.Unicode.GetString(m, at - length, length);
+					return Encoding.Unicode.GetString(message, at - length, length);
 				}
 
 				// INTN, BITN, FLTN and DATETIMN: a max length byte, then a length byte (0 for NULL) and the value.
 				at++;
-				int size = m[at++];
+				int size = message[at++];
 				at += size;
 				if (size == 0)
 					return null;
 				switch (type)
 				{
-					case 0x26: return size == 1 ? m[at - 1] : size == 2 ? BitConverter.ToInt16(m, at - 2) : size == 4 ? BitConverter.ToInt32(m, at - 4) : BitConverter.ToInt64(m, at - 8);
-					case 0x68: return m[at - 1] != 0;
-					case 0x6D: return size == 4 ? BitConverter.ToSingle(m, at - 4) : BitConverter.ToDouble(m, at - 8);
-					case 0x6F: return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(m, at - 8)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(m, at - 4) / 0.3));
+					case 0x26: return size == 1 ? message[at - 1] : size == 2 ? BitConverter.ToInt16(message, at - 2) : size == 4 ? BitConverter.ToInt32(message, at - 4) : BitConverter.ToInt64(message, at - 8);
+					case 0x68: return message[at - 1] != 0;
+					case 0x6D: return size == 4 ? BitConverter.ToSingle(message, at - 4) : BitConverter.ToDouble(message, at - 8);
+					case 0x6F: return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(message, at - 8)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(message, at - 4) / 0.3));
 				}
 				throw new NotSupportedException("Parameter type 0x" + type.ToString("X2") + " is not supported");
 			}
